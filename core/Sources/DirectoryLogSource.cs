@@ -67,8 +67,8 @@ public sealed class DirectoryLogSource : ILogSource
                 var rolled = live.Path + ".1";
                 if (LengthOf(rolled) >= live.Offset)
                 {
-                    Roll(live);
                     changes.Add((TailChange.Rotation, live.Path));
+                    Roll(live);
                 }
                 else
                 {
@@ -121,17 +121,18 @@ public sealed class DirectoryLogSource : ILogSource
     /// </summary>
     private void Roll(FileCursor live)
     {
+        var livePath = live.Path;
         var family = _cursors.Values.Where(cursor => cursor.Family == live.Family)
             .OrderByDescending(cursor => LogFileNaming.GetRollNumber(cursor.Path)).ToList();
         foreach (var cursor in family)
         {
             _cursors.Remove(cursor.Path);
             var roll = LogFileNaming.GetRollNumber(cursor.Path);
-            cursor.Path = roll == 0 ? live.Path + ".1" : cursor.Path[..cursor.Path.LastIndexOf('.')] + "." + (roll + 1);
+            cursor.Path = roll == 0 ? livePath + ".1" : cursor.Path[..cursor.Path.LastIndexOf('.')] + "." + (roll + 1);
             _cursors[cursor.Path] = cursor;
         }
 
-        _cursors[live.Path] = new FileCursor(live.Path, live.Path, live.Family);
+        _cursors[livePath] = new FileCursor(livePath, livePath, live.Family);
     }
 
     private FamilyState? FamilyOf(string path)
