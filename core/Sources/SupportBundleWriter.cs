@@ -84,9 +84,18 @@ public static class SupportBundleWriter
 
             if (request.IncludeLog4NetConfigs)
             {
+                // A module can have a configuration in its plug-in folder and in its program
+                // folder: the second one gets a numbered folder of its own.
+                var folders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var config in Log4NetConfigLocator.FindAll())
                 {
-                    configCount += TryAdd(archive, config.FilePath, ConfigsFolder + config.ToolName + "/log4net.config", skipped);
+                    var folder = config.ToolName;
+                    for (var n = 2; !folders.Add(folder); n++)
+                    {
+                        folder = config.ToolName + "_" + n;
+                    }
+
+                    configCount += TryAdd(archive, config.FilePath, ConfigsFolder + folder + "/log4net.config", skipped);
                 }
             }
 

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace FenroNor.PlantToolsLogWatcher.Tests.Config;
 
+[Collection("Log4NetConfigLocator.Roots")]
 public class LevelConfigTests
 {
     private static string Config(string rootLevel, string loggerLevel) =>

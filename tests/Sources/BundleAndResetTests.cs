@@ -28,9 +28,8 @@ public class BundleAndResetTests
         var config = other.PathOf("PlantToolsReports.bundle/Contents/log4net.config");
         Directory.CreateDirectory(Path.GetDirectoryName(config)!);
         File.WriteAllText(config, "<log4net />");
-        var roots = Log4NetConfigLocator.Roots.ToList();
-        Log4NetConfigLocator.Roots.Clear();
-        Log4NetConfigLocator.Roots.Add(other.Folder);
+        var (plugins, programs) = (Log4NetConfigLocator.PluginFolders, Log4NetConfigLocator.ProgramFolders);
+        (Log4NetConfigLocator.PluginFolders, Log4NetConfigLocator.ProgramFolders) = ([other.Folder], []);
         SupportBundleResult result;
         try
         {
@@ -46,8 +45,7 @@ public class BundleAndResetTests
         }
         finally
         {
-            Log4NetConfigLocator.Roots.Clear();
-            Log4NetConfigLocator.Roots.AddRange(roots);
+            (Log4NetConfigLocator.PluginFolders, Log4NetConfigLocator.ProgramFolders) = (plugins, programs);
         }
 
         Assert.Equal(other.PathOf("bundle.zip"), result.ZipPath);
