@@ -17,6 +17,7 @@ public class SourceWatcherTests
         public readonly TestLogs Logs = new();
         public readonly BlockingCollection<LogEntry> Entries = [];
         public readonly BlockingCollection<TailChange> Changes = [];
+        public readonly BlockingCollection<Exception> Errors = [];
         public readonly IReadOnlyList<LogEntry> Initial;
         public readonly SourceWatcher Watcher;
         private readonly DirectoryLogSource _source;
@@ -29,6 +30,7 @@ public class SourceWatcherTests
             Watcher = new SourceWatcher(_source, TimeSpan.FromMilliseconds(20));
             Watcher.EntriesAdded += (_, e) => { foreach (var entry in e.Entries) Entries.Add(entry); };
             Watcher.SourceChanged += (_, e) => Changes.Add(e.Change);
+            Watcher.Error += (_, e) => Errors.Add(e.Exception);
             Watcher.Start();
         }
 
@@ -101,6 +103,20 @@ public class SourceWatcherTests
         Assert.Equal(TailChange.Rotation, w.Changes.Take());
         Assert.Equal(LogRunKey.For(w.Initial[0]), LogRunKey.For(entry));
         Assert.Empty(w.Entries);
+    }
+
+    [Fact]
+    public void A_read_that_fails_raises_error_and_watching_goes_on()
+    {
+        using var w = new Watching(Line("09:00:00,000", "first"));
+        // A log file whose target is gone cannot be opened.
+        File.CreateSymbolicLink(w.Logs.PathOf("PlantToolsReports.log"), w.Logs.PathOf("gone"));
+
+        Assert.True(w.Errors.TryTake(out var error, TimeSpan.FromSeconds(5)));
+        Assert.IsAssignableFrom<IOException>(error);
+        File.Delete(w.Logs.PathOf("PlantToolsReports.log"));
+        w.Logs.Append(Log, Line("09:00:01,000", "after"));
+        Assert.Equal("after", w.Next().Message);
     }
 
     [Fact]
