@@ -182,3 +182,17 @@ public sealed class ToolListConverter : WIVC
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
+
+/// <summary>
+/// Gives a timeline row its run header: the row's entry and <see cref="MainViewModel.RunStarts"/>
+/// in, the <see cref="RunHeaderItem"/> out, or null for a row that starts no run. The run band
+/// takes it as its DataContext, which OnRunBandClick reads.
+/// </summary>
+public sealed class RunStartConverter : System.Windows.Data.IMultiValueConverter
+{
+    public object? Convert(object?[] values, Type targetType, object parameter, CultureInfo culture) =>
+        RunStartConverterHelper.Find(values);
+
+    public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) =>
+        throw new NotSupportedException();
+}

@@ -104,7 +104,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.ViewModels
             Levels = new ObservableCollection<LevelFilterItem>
             {
                 new() { Level = LogLevel.Error, Caption = "Errors", SwatchBrush = Brush("#E4575D") },
-                new() { Level = LogLevel.Warning, Caption = "Warnings", SwatchBrush = Brush("#DE9B32") },
+                new() { Level = LogLevel.Warn, Caption = "Warnings", SwatchBrush = Brush("#DE9B32") },
                 new() { Level = LogLevel.Info, Caption = "Info", SwatchBrush = Brush("#6C8B9C") },
                 new() { Level = LogLevel.Debug, Caption = "Debug", SwatchBrush = Brush("#8B96D0") },
             };
@@ -1330,7 +1330,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.ViewModels
                 {
                     tool.ErrorCount++;
                 }
-                else if (entry.Level == LogLevel.Warning)
+                else if (entry.Level == LogLevel.Warn)
                 {
                     tool.WarnCount++;
                 }
@@ -2158,7 +2158,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.ViewModels
             return level switch
             {
                 LogLevel.Error or LogLevel.Fatal => Brush("#E4575D"),
-                LogLevel.Warning => Brush("#DE9B32"),
+                LogLevel.Warn => Brush("#DE9B32"),
                 LogLevel.Debug or LogLevel.Trace => Brush("#8B96D0"),
                 _ => Brush("#6C8B9C"),
             };
