@@ -98,7 +98,7 @@ public sealed class DirectoryLogSource : ILogSource
                          .OrderByDescending(cursor => LogFileNaming.GetRollNumber(cursor.Path)).ToList())
             {
                 var bytes = ReadFrom(cursor.Path, cursor.Offset);
-                LogFileReader.Read(cursor, bytes, bytes.Length, final: false, entries);
+                LogFileReader.Read(cursor, bytes, final: false, entries);
             }
 
             foreach (var cursor in joined.Concat(fresh.Values))
