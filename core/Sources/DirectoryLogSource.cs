@@ -87,12 +87,13 @@ public sealed class DirectoryLogSource : ILogSource
 
             // Files of a family not seen before are read like a first read; a new file of a
             // known family (a rolled copy) goes on with that family's part.
-            var unknown = ListLogFiles().Where(path => !_cursors.ContainsKey(path)).ToList();
-            var joined = unknown.Where(path => FamilyOf(path) is not null)
-                .Select(path => new FileCursor(path, path, FamilyOf(path)!)).ToList();
+            var unknown = ListLogFiles().Where(path => !_cursors.ContainsKey(path))
+                .Select(path => (Path: path, Family: FamilyOf(path))).ToList();
+            var joined = unknown.Where(file => file.Family is not null)
+                .Select(file => new FileCursor(file.Path, file.Path, file.Family!)).ToList();
             var fresh = new Dictionary<string, FileCursor>(StringComparer.OrdinalIgnoreCase);
             entries.AddRange(LogFileReader.ReadFamilies(
-                unknown.Where(path => FamilyOf(path) is null), path => path, ReadFrom0, final: false, fresh));
+                unknown.Where(file => file.Family is null).Select(file => file.Path), path => path, ReadFrom0, final: false, fresh));
 
             foreach (var cursor in _cursors.Values.Concat(joined)
                          .OrderByDescending(cursor => LogFileNaming.GetRollNumber(cursor.Path)).ToList())
