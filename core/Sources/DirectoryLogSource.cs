@@ -63,9 +63,10 @@ public sealed class DirectoryLogSource : ILogSource
                     continue;
                 }
 
-                // log4net rolled the file when its first copy now holds at least what was read.
+                // log4net rolled the file when its first copy now is the file that was read; an
+                // older copy that was already there leaves it a restart.
                 var rolled = live.Path + ".1";
-                if (LengthOf(rolled) >= live.Offset)
+                if (LengthOf(rolled) >= live.Offset && BeginsWith(rolled, live.Head))
                 {
                     changes.Add((TailChange.Rotation, live.Path));
                     Roll(live);
@@ -151,6 +152,13 @@ public sealed class DirectoryLogSource : ILogSource
     {
         var info = new FileInfo(path);
         return info.Exists ? info.Length : -1;
+    }
+
+    private static bool BeginsWith(string path, byte[] head)
+    {
+        using var stream = LogFileReader.OpenShared(path);
+        var bytes = new byte[head.Length];
+        return stream.ReadAtLeast(bytes, bytes.Length, throwOnEndOfStream: false) == bytes.Length && bytes.AsSpan().SequenceEqual(head);
     }
 
     private static byte[] ReadFrom0(string path) => ReadFrom(path, 0);

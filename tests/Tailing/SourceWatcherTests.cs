@@ -22,9 +22,14 @@ public class SourceWatcherTests
         public readonly SourceWatcher Watcher;
         private readonly DirectoryLogSource _source;
 
-        public Watching(string firstLines)
+        public Watching(string firstLines, string? rolledLines = null)
         {
             Logs.Write(Log, firstLines);
+            if (rolledLines is not null)
+            {
+                Logs.Write(Log + ".1", rolledLines);
+            }
+
             _source = new DirectoryLogSource(Logs.Folder);
             Initial = _source.ReadAll();
             Watcher = new SourceWatcher(_source, TimeSpan.FromMilliseconds(20));
@@ -89,6 +94,21 @@ public class SourceWatcherTests
         Assert.Equal(TailChange.Truncation, w.Changes.Take());
         Assert.Equal(SessionBoundary.LogRestart, entry.PartBoundary);
         Assert.DoesNotContain(LogRunKey.For(entry), w.Initial.Select(LogRunKey.For));
+    }
+
+    [Fact]
+    public void A_cleared_file_beside_an_older_larger_rolled_copy_is_a_truncation()
+    {
+        var older = string.Concat(Enumerable.Range(0, 10).Select(i => Line($"08:00:0{i},000", $"old {i}")));
+        using var w = new Watching(Line("09:00:00,000", "first") + Line("09:00:01,000", "second"), older);
+        w.Logs.Write(Log, Line("10:00:00,000", "again"));
+
+        var entry = w.Next();
+        Assert.Equal("again", entry.Message);
+        Assert.Equal(TailChange.Truncation, w.Changes.Take());
+        Assert.Equal(SessionBoundary.LogRestart, entry.PartBoundary);
+        Assert.DoesNotContain(LogRunKey.For(entry), w.Initial.Select(LogRunKey.For));
+        Assert.Empty(w.Entries);
     }
 
     [Fact]
