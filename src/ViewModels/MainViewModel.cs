@@ -975,9 +975,17 @@ namespace FenroNor.PlantToolsLogWatcher.App.ViewModels
             var result = LogFileCleaner.Reset(location);
 
             // OpenLiveDirectory starts watching when this setting says so - keep the posture the
-            // user had, not the one a fresh launch would have.
+            // user had, not the one a fresh launch would have, and give the setting back after.
+            var startWatchingOnLaunch = _settings.StartWatchingOnLaunch;
             _settings.StartWatchingOnLaunch = watching;
-            OpenLiveDirectory(location);
+            try
+            {
+                OpenLiveDirectory(location);
+            }
+            finally
+            {
+                _settings.StartWatchingOnLaunch = startWatchingOnLaunch;
+            }
 
             LastNotice = BuildResetNotice(result);
             return result;
