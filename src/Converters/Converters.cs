@@ -1,17 +1,14 @@
 using System.Globalization;
+using System.Windows;
+using System.Windows.Data;
+using System.Windows.Media;
 
 using FenroNor.PlantToolsLogWatcher.App.ViewModels;
 using FenroNor.PlantToolsLogWatcher.Core.Model;
 
-using WBrushes = System.Windows.Media.Brushes;
-using WIVC = System.Windows.Data.IValueConverter;
-using WMedia = System.Windows.Media;
-using NumberStyles = System.Globalization.NumberStyles;
-using WVisibility = System.Windows.Visibility;
-
 namespace FenroNor.PlantToolsLogWatcher.App.Converters;
 
-public sealed class LevelToStripeConverter : WIVC
+public sealed class LevelToStripeConverter : IValueConverter
 {
     /// <summary>
     /// Levels outside the listed five, and non-level values, get a transparent stripe.
@@ -22,15 +19,15 @@ public sealed class LevelToStripeConverter : WIVC
             {
                 LogLevel.Error or LogLevel.Warn or LogLevel.Last or LogLevel.Info or LogLevel.Debug
                     => MainViewModel.LevelBrush(level),
-                _ => WBrushes.Transparent
+                _ => Brushes.Transparent
             }
-            : WBrushes.Transparent;
+            : Brushes.Transparent;
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
 
-public sealed class BoolToVisibilityConverter : WIVC
+public sealed class BoolToVisibilityConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
@@ -39,14 +36,14 @@ public sealed class BoolToVisibilityConverter : WIVC
         // is not boolean true counts as false.
         if (parameter is string s && s.Equals("invert", StringComparison.OrdinalIgnoreCase))
             flag = !flag;
-        return flag ? WVisibility.Visible : WVisibility.Collapsed;
+        return flag ? Visibility.Visible : Visibility.Collapsed;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
-        value is WVisibility v && v == WVisibility.Visible;
+        value is Visibility v && v == Visibility.Visible;
 }
 
-public sealed class DurationToWidthConverter : WIVC
+public sealed class DurationToWidthConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
@@ -62,14 +59,14 @@ public sealed class DurationToWidthConverter : WIVC
         // The fraction is clamped to 0.01..1, so a bar never vanishes; for example 5 s on the
         // default 20 s scale gives 0.25 star, and 40 s gives 1.
         var fraction = Math.Max(0.01, Math.Min(1.0, seconds / scale));
-        return new System.Windows.GridLength(fraction, System.Windows.GridUnitType.Star);
+        return new GridLength(fraction, GridUnitType.Star);
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
 
-public sealed class DurationToBrushConverter : WIVC
+public sealed class DurationToBrushConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
@@ -80,15 +77,15 @@ public sealed class DurationToBrushConverter : WIVC
             return MainViewModel.LevelBrush(LogLevel.Warn);
         if (seconds >= 8)
             return MainViewModel.LevelBrush(LogLevel.Last);
-        return System.Windows.Application.Current?.TryFindResource("AccentBrush") as WMedia.Brush
-               ?? WBrushes.Teal;
+        return Application.Current?.TryFindResource("AccentBrush") as Brush
+               ?? Brushes.Teal;
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
 
-public sealed class SessionToBrushConverter : WIVC
+public sealed class SessionToBrushConverter : IValueConverter
 {
     /// <summary>
     /// A non-int value is grey; zero or negative restarts are OK-coloured, any positive count uses
@@ -96,16 +93,16 @@ public sealed class SessionToBrushConverter : WIVC
     /// </summary>
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         value is not int restarts
-            ? WBrushes.Gray
+            ? Brushes.Gray
             : restarts <= 0
-                ? System.Windows.Application.Current?.TryFindResource("OkBrush") as WMedia.Brush ?? WBrushes.Green
+                ? Application.Current?.TryFindResource("OkBrush") as Brush ?? Brushes.Green
                 : MainViewModel.LevelBrush(LogLevel.Warn);
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
 
-public sealed class SessionBoundaryConverter : WIVC
+public sealed class SessionBoundaryConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         value is SessionBoundary boundary
@@ -138,7 +135,7 @@ internal static class RunStartConverterHelper
     }
 }
 
-public sealed class RunToBrushConverter : WIVC
+public sealed class RunToBrushConverter : IValueConverter
 {
     /// <summary>
     /// Any non-zero int uses the Warn colour; zero or non-int input is OK-coloured.
@@ -146,13 +143,13 @@ public sealed class RunToBrushConverter : WIVC
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         value is int run && run != 0
             ? MainViewModel.LevelBrush(LogLevel.Warn)
-            : System.Windows.Application.Current?.TryFindResource("OkBrush") as WMedia.Brush ?? WBrushes.Green;
+            : Application.Current?.TryFindResource("OkBrush") as Brush ?? Brushes.Green;
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         throw new NotSupportedException();
 }
 
-public sealed class HistogramToBarsConverter : WIVC
+public sealed class HistogramToBarsConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
@@ -174,7 +171,7 @@ public sealed class HistogramToBarsConverter : WIVC
         throw new NotSupportedException();
 }
 
-public sealed class ToolListConverter : WIVC
+public sealed class ToolListConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         => value is not IReadOnlyList<ToolRef> tools ? string.Empty : string.Join(", ", tools.Select(t => t.DisplayName));
@@ -188,7 +185,7 @@ public sealed class ToolListConverter : WIVC
 /// in, the <see cref="RunHeaderItem"/> out, or null for a row that starts no run. The run band
 /// takes it as its DataContext, which OnRunBandClick reads.
 /// </summary>
-public sealed class RunStartConverter : System.Windows.Data.IMultiValueConverter
+public sealed class RunStartConverter : IMultiValueConverter
 {
     public object? Convert(object?[] values, Type targetType, object parameter, CultureInfo culture) =>
         RunStartConverterHelper.Find(values);
