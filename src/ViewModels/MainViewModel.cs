@@ -204,7 +204,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.ViewModels
         /// The environment report derived from the loaded entries - the record the Environment
         /// view and its markdown report are filled from.
         /// </summary>
-        public EnvironmentReport Environment_
+        public EnvironmentReport Environment
         {
             get => _environment;
             private set
@@ -218,7 +218,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.ViewModels
         }
 
         /// <summary>
-        /// <see cref="Environment_"/> as the markdown report.
+        /// <see cref="Environment"/> as the markdown report.
         /// </summary>
         public string EnvironmentMarkdown => EnvironmentExtractor.ToMarkdown(_environment);
 
@@ -786,7 +786,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.ViewModels
         /// <summary>
         /// Levels from Error upwards count, so Fatal is included.
         /// </summary>
-        public int ErrorLineCount => _all.Count(entry => (int)entry.Level >= (int)LogLevel.Error);
+        public int ErrorLineCount => _all.Count(entry => entry.Level >= LogLevel.Error);
 
         public RelayCommand ToggleThemeCommand { get; }
 
@@ -1104,7 +1104,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.ViewModels
             AppendEntries(e.Entries);
         }
 
-        private void OnSourceChanged(object? sender, FenroNor.PlantToolsLogWatcher.Core.Tailing.SourceChangedEventArgs e)
+        private void OnSourceChanged(object? sender, Core.Tailing.SourceChangedEventArgs e)
         {
             var kind = e.Change switch
             {
@@ -1334,7 +1334,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.ViewModels
 
                 // Levels from Error upwards count as errors. Everything below Warning counts as
                 // other.
-                if ((int)entry.Level >= (int)LogLevel.Error)
+                if (entry.Level >= LogLevel.Error)
                 {
                     tool.ErrorCount++;
                 }
@@ -1441,10 +1441,10 @@ namespace FenroNor.PlantToolsLogWatcher.App.ViewModels
 
             // With no source open, the file count is 0.
             var fileCount = _source?.Families.Sum(family => family.FileCount) ?? 0;
-            Environment_ = EnvironmentExtractor.Extract(_all, fileCount, _source?.NonUtf8Files);
-            EncodingText = Environment_.NonUtf8Files.Count == 0
+            Environment = EnvironmentExtractor.Extract(_all, fileCount, _source?.NonUtf8Files);
+            EncodingText = Environment.NonUtf8Files.Count == 0
                 ? "UTF-8"
-                : "UTF-8 · " + Environment_.NonUtf8Files.Count + "× Windows-1252";
+                : "UTF-8 · " + Environment.NonUtf8Files.Count + "× Windows-1252";
 
             OnPropertyChanged(nameof(TotalEntryCount));
             OnPropertyChanged(nameof(ErrorGroupCount));
@@ -1547,11 +1547,11 @@ namespace FenroNor.PlantToolsLogWatcher.App.ViewModels
 
             // This holds the count before pruning, so the comparison below tells whether any
             // selected id vanished.
-            var selectionChanged = _selectedRunIds.Count;
+            var selectedBefore = _selectedRunIds.Count;
             // Selected ids whose run no longer exists are dropped. Otherwise the run filter would
             // match nothing for them.
             _selectedRunIds.RemoveWhere(id => !Runs.Any(run => string.Equals(run.Id, id, StringComparison.OrdinalIgnoreCase)));
-            var changed = _selectedRunIds.Count != selectionChanged;
+            var changed = _selectedRunIds.Count != selectedBefore;
 
             // Fold overrides for vanished runs are dropped too, so the dictionary only holds ids
             // of current runs.
@@ -2094,7 +2094,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.ViewModels
         /// </summary>
         private void CopyEnvironmentReport()
         {
-            SetClipboard(EnvironmentExtractor.ToMarkdown(Environment_), "Environment report copied.");
+            SetClipboard(EnvironmentExtractor.ToMarkdown(Environment), "Environment report copied.");
         }
 
         /// <summary>
