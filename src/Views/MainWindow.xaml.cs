@@ -2,10 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Threading;
 using FenroNor.PlantToolsLogWatcher.App.Settings;
 using FenroNor.PlantToolsLogWatcher.App.ViewModels;
 using FenroNor.PlantToolsLogWatcher.Core.Sources;
@@ -103,13 +108,13 @@ namespace FenroNor.PlantToolsLogWatcher.App.Views
             "Visible     : " + _viewModel.VisibleEntryCount + Environment.NewLine +
             "Error groups: " + _viewModel.ErrorGroupCount + " (from " + _viewModel.ErrorLineCount + " error lines)" + Environment.NewLine +
             "Sessions    : " + _viewModel.Sessions.Count + Environment.NewLine +
-            "Runs        : " + _viewModel.Runs.Count + " (" + System.Linq.Enumerable.Count(_viewModel.Runs, r => r.IsHostGrouped) + " grouped, " + _viewModel.RunStarts.Count + " boundaries in view)" + Environment.NewLine +
+            "Runs        : " + _viewModel.Runs.Count + " (" + _viewModel.Runs.Count(r => r.IsHostGrouped) + " grouped, " + _viewModel.RunStarts.Count + " boundaries in view)" + Environment.NewLine +
             "Run filter  : " + _viewModel.RunSummaryText + Environment.NewLine +
             "Folded runs : " + _viewModel.FoldedRunCount + " (" + _viewModel.FoldedEntryCount + " entries), " + (_viewModel.CollapseOlderRuns ? "older runs folded" : "everything unfolded") + Environment.NewLine +
             "Timing runs : " + _viewModel.TimingRuns.Count + Environment.NewLine +
             "Level files : " + _viewModel.LevelConfigs.Count + Environment.NewLine +
             "Encoding    : " + _viewModel.EncodingText + Environment.NewLine +
-            "Tool labels : " + string.Join(", ", System.Linq.Enumerable.Select(_viewModel.Tools, t => t.DisplayName));
+            "Tool labels : " + string.Join(", ", _viewModel.Tools.Select(t => t.DisplayName));
 
         // -- view model events -------------------------------------------------
 
@@ -134,7 +139,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.Views
         private void OnRunFoldChanged(object? sender, Core.Model.LogEntry band)
         {
             _keepFoldInView = true;
-            Dispatcher.BeginInvoke(new Action(() => TimelineGrid.ScrollIntoView(band)), System.Windows.Threading.DispatcherPriority.Background);
+            Dispatcher.BeginInvoke(new Action(() => TimelineGrid.ScrollIntoView(band)), DispatcherPriority.Background);
         }
 
         private void ResizeColumns()
@@ -146,7 +151,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.Views
 
             // Runs at Background priority so the grid has built its rows for the new entries
             // before the columns are measured.
-            Dispatcher.BeginInvoke(new Action(() => _autoSizer.Apply(_viewModel.VisibleEntries)), System.Windows.Threading.DispatcherPriority.Background);
+            Dispatcher.BeginInvoke(new Action(() => _autoSizer.Apply(_viewModel.VisibleEntries)), DispatcherPriority.Background);
         }
 
         private void ScrollToEndIfWanted()
@@ -182,7 +187,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.Views
 
                 object last = _viewModel.VisibleEntries[_viewModel.VisibleEntries.Count - 1];
                 TimelineGrid.ScrollIntoView(last);
-            }), System.Windows.Threading.DispatcherPriority.Background);
+            }), DispatcherPriority.Background);
         }
 
         // -- tabs and actions --------------------------------------------------
@@ -259,7 +264,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.Views
                     (result.ConfigFileCount > 0 ? " and " + result.ConfigFileCount + " log4net configuration(s)" : string.Empty) +
                     " packed into" + Environment.NewLine + Environment.NewLine +
                     result.ZipPath + Environment.NewLine + Environment.NewLine +
-                    result.Megabytes.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " MB." + Environment.NewLine + Environment.NewLine +
+                    result.Megabytes.ToString("0.##", CultureInfo.InvariantCulture) + " MB." + Environment.NewLine + Environment.NewLine +
                     "The bundle also holds the environment report, so support can see the module versions and the AutoCAD release straight away." + Environment.NewLine + Environment.NewLine +
                     "Note that log files contain project paths, project names and the Windows user name." + Environment.NewLine + Environment.NewLine +
                     "Open the containing folder now?";
@@ -296,7 +301,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.Views
             try
             {
                 // The path is quoted so that spaces in it survive as a single /select argument.
-                Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = "/select," + "\"" + path + "\"", UseShellExecute = true });
+                Process.Start(new ProcessStartInfo { FileName = "explorer.exe", Arguments = "/select,\"" + path + "\"", UseShellExecute = true });
             }
             catch (System.ComponentModel.Win32Exception)
             {
@@ -329,7 +334,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.Views
 
             string prompt =
                 "Delete " + preview.FileCount + " log file(s) (" +
-                preview.TotalMegabytes.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " MB) in" + Environment.NewLine + Environment.NewLine +
+                preview.TotalMegabytes.ToString("0.##", CultureInfo.InvariantCulture) + " MB) in" + Environment.NewLine + Environment.NewLine +
                 preview.DirectoryPath + Environment.NewLine + Environment.NewLine +
                 "This cannot be undone." + Environment.NewLine + Environment.NewLine +
                 "Files that a running module still has open are kept - close AutoCAD and the PlantTools applications first to clear everything.";
@@ -357,7 +362,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.Views
                     MessageBox.Show(this,
                         result.DeletedCount + " file(s) deleted." + Environment.NewLine + Environment.NewLine +
                         result.InUse.Count + " file(s) are still open in a running module and were kept:" + Environment.NewLine + Environment.NewLine +
-                        string.Join(Environment.NewLine, System.Linq.Enumerable.Select(result.InUse, s => "   " + System.IO.Path.GetFileName(s.Path))) + Environment.NewLine + Environment.NewLine +
+                        string.Join(Environment.NewLine, result.InUse.Select(s => "   " + Path.GetFileName(s.Path))) + Environment.NewLine + Environment.NewLine +
                         "Close AutoCAD and the PlantTools applications, then reset again.",
                         "Reset logs", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
@@ -573,7 +578,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.Views
             // selection as it is.
             while (cell != null && !(cell is DataGridRow))
             {
-                cell = System.Windows.Media.VisualTreeHelper.GetParent(cell);
+                cell = VisualTreeHelper.GetParent(cell);
             }
 
             if (cell is DataGridRow row && row.Item is Core.Model.LogEntry entry)
@@ -599,7 +604,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.Views
             DependencyObject? source = e.OriginalSource as DependencyObject;
             while (source != null)
             {
-                if (source is System.Windows.Controls.Primitives.ButtonBase)
+                if (source is ButtonBase)
                 {
                     return true;
                 }
@@ -609,7 +614,7 @@ namespace FenroNor.PlantToolsLogWatcher.App.Views
                     return false;
                 }
 
-                source = System.Windows.Media.VisualTreeHelper.GetParent(source);
+                source = VisualTreeHelper.GetParent(source);
             }
 
             return false;
@@ -730,8 +735,8 @@ namespace FenroNor.PlantToolsLogWatcher.App.Views
             {
                 if (double.IsFinite(Width) && Width > 0) { _settings.WindowWidth = Width; }
                 if (double.IsFinite(Height) && Height > 0) { _settings.WindowHeight = Height; }
-                _settings.WindowLeft = double.IsFinite(Left) ? Left : (double?)null;
-                _settings.WindowTop = double.IsFinite(Top) ? Top : (double?)null;
+                _settings.WindowLeft = double.IsFinite(Left) ? Left : null;
+                _settings.WindowTop = double.IsFinite(Top) ? Top : null;
             }
 
             // Handlers are removed before Dispose so that no late notification reaches a window
