@@ -15,7 +15,7 @@ namespace FenroNor.PlantToolsLogWatcher.App;
 ///     Builds the main window off-screen, optionally reads a file, prints a summary,
 ///     and exits, so the app can be checked without a visible window.
 ///
-/// <c>--set-level &lt;arg1&gt; &lt;arg2&gt;</c>
+/// <c>--set-level &lt;config path&gt; &lt;level&gt;</c>
 ///     Writes the pending log level change and exits. It runs before any window or
 ///     theme is set up, and reports its outcome through the exit code.
 /// </summary>

@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace FenroNor.PlantToolsLogWatcher.Core.Model;
 
 /// <summary>
@@ -29,9 +31,9 @@ public sealed class LogRun
     public bool IsClean => ErrorCount == 0;
 
     /// <summary>The start time, as the rail and the run header show it.</summary>
-    public string DisplayName => Start.ToString("dd/MM HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+    public string DisplayName => Start.ToString("dd/MM HH:mm:ss", CultureInfo.InvariantCulture);
 
-    /// <summary>The tool's name, or the number of tools and the first of them.</summary>
+    /// <summary>The tool's name, or the number of tools and their names.</summary>
     public string ToolSummary => Tools.Count == 1
         ? Tools[0].DisplayName
         : Tools.Count + " tools: " + string.Join(", ", Tools.Select(tool => tool.DisplayName));

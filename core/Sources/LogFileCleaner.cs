@@ -21,7 +21,7 @@ public sealed class LogResetResult
 {
     public int DeletedCount { get; init; }
     public long BytesFreed { get; init; }
-    public double MegabytesFreed => (double)BytesFreed / LogFileCleaner.BytesPerMegabyte;
+    public double MegabytesFreed => BytesFreed / LogFileCleaner.BytesPerMegabyte;
     public bool AnythingDeleted => DeletedCount > 0;
 
     /// <summary>The log files that were kept: those in <see cref="InUse"/> and those this user may not delete.</summary>

@@ -113,7 +113,7 @@ public static class SupportBundleWriter
             ZipPath = zipPath,
             LogFileCount = logCount,
             ConfigFileCount = configCount,
-            Megabytes = (double)new FileInfo(zipPath).Length / LogFileCleaner.BytesPerMegabyte,
+            Megabytes = new FileInfo(zipPath).Length / LogFileCleaner.BytesPerMegabyte,
             Skipped = skipped,
         };
     }

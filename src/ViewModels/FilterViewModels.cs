@@ -134,7 +134,7 @@ public sealed class RunFilterItem : ObservableObject
 
     public TimeSpan Duration => Run.Duration;
 
-    public IReadOnlyList<Brush> ToolHues { get; init; } = System.Array.Empty<Brush>();
+    public IReadOnlyList<Brush> ToolHues { get; init; } = Array.Empty<Brush>();
 
     public bool IsSelected
     {
